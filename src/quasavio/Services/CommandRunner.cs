@@ -6,6 +6,16 @@ using System.Threading.Tasks;
 
 namespace MELVIMEX.SysEdition
 {
+    /// <summary>日志级别：决定日志区的颜色与导出时的标签。</summary>
+    public enum LogLevel
+    {
+        Info,
+        Command,
+        Success,
+        Warn,
+        Error
+    }
+
     public sealed class CommandResult
     {
         public int ExitCode;

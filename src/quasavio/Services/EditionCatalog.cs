@@ -4,6 +4,16 @@ using System.Linq;
 
 namespace MELVIMEX.SysEdition
 {
+    /// <summary>Windows 主版本系列。</summary>
+    public enum WindowsFamily
+    {
+        Win7,
+        Win8,
+        Win81,
+        Win10,
+        Win11
+    }
+
     /// <summary>一个 Windows 版本及其在各系统主版本下的转换能力。</summary>
     public sealed class EditionInfo
     {
