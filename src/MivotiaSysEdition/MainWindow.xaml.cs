@@ -742,12 +742,12 @@ namespace MELVIMEX.SysEdition
 
         private void MenuBlog_Click(object sender, RoutedEventArgs e)
         {
-            UiHelper.OpenUrl("https://blog.example");
+            UiHelper.OpenUrl(UiHelper.BlogUrl);
         }
 
         private void MenuDouyin_Click(object sender, RoutedEventArgs e)
         {
-            UiHelper.OpenUrl("https://video.example/user/demo");
+            UiHelper.OpenUrl(UiHelper.DouyinUrl);
         }
 
         private void TopAbout_Click(object sender, RoutedEventArgs e)
@@ -762,12 +762,12 @@ namespace MELVIMEX.SysEdition
 
         private void TopDouyin_Click(object sender, RoutedEventArgs e)
         {
-            UiHelper.OpenUrl("https://video.example/user/demo");
+            UiHelper.OpenUrl(UiHelper.DouyinUrl);
         }
 
         private void TopBlog_Click(object sender, RoutedEventArgs e)
         {
-            UiHelper.OpenUrl("https://blog.example");
+            UiHelper.OpenUrl(UiHelper.BlogUrl);
         }
 
         private void StartTool(string command, string friendlyName)
