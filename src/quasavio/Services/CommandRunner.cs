@@ -109,7 +109,7 @@ namespace MELVIMEX.SysEdition
             catch (Exception ex)
             {
                 result.ExitCode = -1;
-                result.Error = ex.Message;
+                lock (gate) { error.AppendLine(ex.Message); }
                 if (onLine != null) onLine("命令启动失败：" + ex.Message, LogLevel.Error);
             }
 

@@ -76,7 +76,7 @@ namespace MELVIMEX.SysEdition
             if (string.IsNullOrEmpty(compactKey)) return true;
             if (compactKey.Length != 25) return false;
             foreach (char c in compactKey)
-                if (!(char.IsDigit(c) || (c >= 'A' && c <= 'Z'))) return false;
+                if (!((c >= '0' && c <= '9') || (c >= 'A' && c <= 'Z'))) return false;
             return true;
         }
 
