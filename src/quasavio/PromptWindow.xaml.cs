@@ -38,10 +38,11 @@ namespace MELVIMEX.SysEdition
             btnPrimary.Background = accent;
         }
 
-        /// <summary>以模态方式显示：有所属窗口时居中于所属窗口，否则居中于屏幕。</summary>
+        /// <summary>以模态方式显示：有所属窗口时居中于所属窗口，否则居中于屏幕并显示在任务栏上。</summary>
         public new bool? ShowDialog()
         {
             WindowStartupLocation = Owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
+            ShowInTaskbar = Owner == null;
             return base.ShowDialog();
         }
 
