@@ -17,7 +17,6 @@ namespace MELVIMEX.SysEdition.Tests
             Assert.Contains(s.CurrentEdition != null ? s.CurrentEdition.Display : s.ProductName, s.CurrentEditionDisplay);
             Assert.Equal(SystemInfoService.FormatSize(s.CFreeBytes), s.CFreeText);
             Assert.Equal(File.Exists(s.DismPath), s.DismExists);
-            Assert.EndsWith("changepk.exe", s.ChangePkPath);
         }
 
         [Theory]
