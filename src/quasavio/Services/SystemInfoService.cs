@@ -54,6 +54,9 @@ namespace MELVIMEX.SysEdition
                     {
                         major = ToInt(rk.GetValue("CurrentMajorVersionNumber"));
                         minor = ToInt(rk.GetValue("CurrentMinorVersionNumber"));
+                        // Win7/8/8.1 没有上面两项，读 CurrentVersion（如 "6.3"）：Environment.OSVersion 在 8.1 上会被兼容层报成 6.2
+                        Version cv;
+                        if (major == 0 && Version.TryParse(rk.GetValue("CurrentVersion") as string, out cv)) { major = cv.Major; minor = cv.Minor; }
                         build = ToInt(rk.GetValue("CurrentBuildNumber"));
                         productName = rk.GetValue("ProductName") as string;
                         editionId = rk.GetValue("EditionID") as string;
