@@ -37,6 +37,8 @@ namespace MELVIMEX.SysEdition.Tests
             // CoreCountrySpecific 也包含 Core：精确匹配必须先于包含匹配
             Assert.Equal("w10-homechina", EditionCatalog.Match(WindowsFamily.Win10, "CoreCountrySpecific").Id);
             Assert.Equal("w10-pro", EditionCatalog.Match(WindowsFamily.Win10, "ProfessionalN").Id);
+            // 多个已知 EditionID 都被包含时取最长的一个
+            Assert.Equal("w11-pro-workstation", EditionCatalog.Match(WindowsFamily.Win11, "ProfessionalWorkstationN").Id);
             Assert.Null(EditionCatalog.Match(WindowsFamily.Win7, "Enterprise"));
             Assert.Null(EditionCatalog.Match(WindowsFamily.Win10, ""));
         }

@@ -112,11 +112,13 @@ namespace MELVIMEX.SysEdition
             if (string.IsNullOrEmpty(editionId)) return null;
             foreach (EditionInfo e in All)
                 if (e.Family == family && e.MatchesEditionId(editionId)) return e;
-            // 兜底：EditionID 带变体后缀时做包含匹配
+            // 兜底：EditionID 带变体后缀时做包含匹配；取包含的最长 EditionID（ProfessionalWorkstationN 是专业工作站版而非专业版）
+            EditionInfo best = null;
+            int bestLength = 0;
             foreach (EditionInfo e in All.Where(x => x.Family == family))
                 foreach (string id in e.EditionIds)
-                    if (editionId.IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0) return e;
-            return null;
+                    if (id.Length > bestLength && editionId.IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0) { best = e; bestLength = id.Length; }
+            return best;
         }
 
         public static bool MatchesAny(EditionInfo target, IEnumerable<string> ids)
