@@ -98,6 +98,9 @@ namespace MELVIMEX.SysEdition
                     if (timeoutMs > 0 && !process.WaitForExit(timeoutMs))
                     {
                         result.TimedOut = true;
+                        // 只结束 cmd.exe 时，它启动的 dism / sfc 等仍占着输出管道，下面的 WaitForExit() 会一直等下去：连子进程一起结束
+                        try { Process.Start(new ProcessStartInfo("taskkill.exe", "/F /T /PID " + process.Id) { CreateNoWindow = true, UseShellExecute = false }).WaitForExit(); }
+                        catch { }
                         try { process.Kill(); }
                         catch { }
                     }
