@@ -522,7 +522,7 @@ namespace MELVIMEX.SysEdition
         private async Task<bool> CreateRestorePointAsync()
         {
             Log(LogLevel.Command, "正在创建系统还原点（可能需要 1-3 分钟，请耐心等待）…");
-            string psCommand = "powershell -NoProfile -ExecutionPolicy Bypass -Command \"Enable-ComputerRestore -Drive $env:SystemDrive\\; Checkpoint-Computer -Description 'MELVIMEX SysEdition Tool' -RestorePointType MODIFY_SETTINGS; Write-Output RESTORE_POINT_OK\"";
+            string psCommand = "powershell -NoProfile -ExecutionPolicy Bypass -Command \"Enable-ComputerRestore -Drive $env:SystemDrive\\; Checkpoint-Computer -Description 'MELVIMEX SysEdition Tool' -RestorePointType MODIFY_SETTINGS -ErrorAction Stop -WarningAction Stop; Write-Output RESTORE_POINT_OK\"";
             var result = await CommandRunner.RunAsync(psCommand, 600000, LogLine);
             bool ok = (result.Output ?? string.Empty).IndexOf("RESTORE_POINT_OK", StringComparison.OrdinalIgnoreCase) >= 0;
             if (ok)
