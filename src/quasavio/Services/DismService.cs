@@ -33,7 +33,7 @@ namespace MELVIMEX.SysEdition
         {
             DismTargetResult result = new DismTargetResult();
 
-            string dism = System.IO.Path.Combine(Environment.SystemDirectory, "dism.exe");
+            string dism = Path.Combine(Environment.SystemDirectory, "dism.exe");
             if (!File.Exists(dism))
             {
                 if (onLine != null) onLine("未找到 DISM（" + dism + "），将改用内置升级规则判断。", LogLevel.Warn);

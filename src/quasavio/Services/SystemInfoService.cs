@@ -101,12 +101,12 @@ namespace MELVIMEX.SysEdition
             catch { s.CFreeBytes = 0; }
             s.CFreeText = FormatSize(s.CFreeBytes);
 
-            string sys = System.Environment.SystemDirectory;
-            s.DismPath = System.IO.Path.Combine(sys, "dism.exe");
+            string sys = Environment.SystemDirectory;
+            s.DismPath = Path.Combine(sys, "dism.exe");
             s.DismExists = File.Exists(s.DismPath);
-            s.ChangePkPath = System.IO.Path.Combine(sys, "changepk.exe");
+            s.ChangePkPath = Path.Combine(sys, "changepk.exe");
             s.ChangePkExists = File.Exists(s.ChangePkPath);
-            s.AnytimeUpgradePath = System.IO.Path.Combine(sys, "WindowsAnytimeUpgrade.exe");
+            s.AnytimeUpgradePath = Path.Combine(sys, "WindowsAnytimeUpgrade.exe");
             s.AnytimeUpgradeExists = File.Exists(s.AnytimeUpgradePath);
 
             return s;

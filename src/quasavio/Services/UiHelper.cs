@@ -81,7 +81,7 @@ namespace MELVIMEX.SysEdition
 
         private static BitmapImage LoadEmbeddedImage(string fileName)
         {
-            string baseName = System.IO.Path.GetFileNameWithoutExtension(fileName);
+            string baseName = Path.GetFileNameWithoutExtension(fileName);
             string[] exts = { ".png", ".jpg", ".jpeg", ".bmp" };
             foreach (string ext in exts)
             {
@@ -109,16 +109,16 @@ namespace MELVIMEX.SysEdition
         /// <summary>在程序目录的 Resources 子文件夹中寻找赞赏图（优先原文件名，再尝试其它常见扩展名）。</summary>
         private static string ResolveResourcePath(string fileName)
         {
-            string dir = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
+            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources");
 
-            string path = System.IO.Path.Combine(dir, fileName);
+            string path = Path.Combine(dir, fileName);
             if (File.Exists(path)) return path;
 
-            string baseName = System.IO.Path.GetFileNameWithoutExtension(fileName);
+            string baseName = Path.GetFileNameWithoutExtension(fileName);
             string[] exts = { ".png", ".jpg", ".jpeg", ".bmp" };
             foreach (string ext in exts)
             {
-                string candidate = System.IO.Path.Combine(dir, baseName + ext);
+                string candidate = Path.Combine(dir, baseName + ext);
                 if (File.Exists(candidate)) return candidate;
             }
             return null;
